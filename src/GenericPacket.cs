@@ -1,0 +1,48 @@
+using System.Collections.Generic;
+
+using System.IO;
+
+namespace Logger
+{
+    public class GenericPacket
+    {
+        public Dictionary<short, byte[]> Members;
+
+        public GenericPacket()
+        {
+            Members = new Dictionary<short, byte[]>();
+        }
+
+        public static GenericPacket Deserialize(BinaryReader br)
+        {
+            GenericPacket o;
+            PacketEntry item;
+
+            o = new GenericPacket();
+            item = new PacketEntry();
+            while (br.PeekChar() != -1)
+            {
+                item.Deserialize(br);
+                o.Members.Add(item.Key, item.Value);
+            }
+
+            return o;
+        }
+
+        public void Serialize(BinaryWriter bw)
+        {
+            PacketEntry item = new PacketEntry();
+
+            foreach (short key in Members.Keys)
+            {
+                Members.TryGetValue(key, out item.Value);
+                if(item.Value != null)
+                {
+                    item.ValueLength = (ushort)(item.Value.Length);
+                    item.Key = key;
+                    item.Serialize(bw);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,281 @@
+using System;
+using System.Text;
+using System.IO;
+
+// Shared among client and server.
+namespace Logger
+{	
+	public class LogMessagePacket
+    {
+        protected GenericPacket genericPacket;
+
+        private LogMessagePacket()
+        {
+            genericPacket = new GenericPacket();
+        }
+
+        protected static readonly DateTime unixZeroDateTime = new DateTime(1970, 1, 1);
+        protected static readonly short version = 1;
+        protected static volatile int nextSequenceNumber = 0;
+
+        public MessageContentType ContentType
+        {
+            get { return (MessageContentType)GetByte(8); }
+            set { SetByte(8, (byte)value); }
+        }
+
+        public MessageLevel Level
+        {
+            get { return (MessageLevel)GetByte(7); }
+            set { SetByte(7, (byte)value); }
+        }
+        
+        public int SequenceNumber
+        {
+            get { return GetInt32(6); }
+            set { SetInt32(6, value); }
+        }
+
+        public int SessionId
+        {
+            get { return GetInt32(2); }
+            set { SetInt32(2, value); }
+        }
+
+        public string Source
+        {
+            get { return GetString(4); }
+            set { SetString(4, value); }
+        }
+
+        public string Text
+        {
+            get { return GetString(10); }
+            set { SetString(10, value); }
+        }
+
+        public Int64 TimeStamp
+        {
+            get { return GetInt64(5); }
+            set { SetInt64(5, value); }
+        }
+
+        public bool Trace
+        {
+            get { return (GetByte(9) != 0); }
+            set { SetByte(9, (byte)((value) ? 1 : 0)); }
+        }
+
+        public string UserName
+        {
+            get { return GetString(3); }
+            set { SetString(3, value); }
+        }
+
+        protected byte GetByte(short key)
+        {
+            byte[] o = null;
+            genericPacket.Members.TryGetValue(key, out o);
+            if(o == null)
+            {
+                return 0;
+            }
+            return o[0];
+        }
+
+        protected int GetInt32(short key)
+        {
+            byte[] o = null;
+            genericPacket.Members.TryGetValue(key, out o);
+            if (o == null)
+            {
+                return -1;
+            }
+            return BitConverter.ToInt32(o, 0);
+        }
+
+        protected Int64 GetInt64(short key)
+        {
+            byte[] o = null;
+            genericPacket.Members.TryGetValue(key, out o);
+            if (o == null)
+            {
+                return -1;
+            }
+            return BitConverter.ToInt64(o, 0);
+        }
+
+        protected string GetString(short key)
+        {
+            byte[] o = null;
+            genericPacket.Members.TryGetValue(key, out o);
+            if (o == null)
+            {
+                return null;
+            }
+            return Encoding.UTF8.GetString(o);
+        }
+
+        protected void SetByte(short key, byte b)
+        {
+            genericPacket.Members.Remove(key);
+            genericPacket.Members.Add(key, new byte[1] { b });
+        }
+
+        protected void SetInt32(short key, int i)
+        {
+            genericPacket.Members.Remove(key);
+            genericPacket.Members.Add(key, BitConverter.GetBytes(i));
+        }
+
+        protected void SetInt64(short key, Int64 i)
+        {
+            genericPacket.Members.Remove(key);
+            genericPacket.Members.Add(key, BitConverter.GetBytes(i));
+        }
+
+        protected void SetString(short key, string s)
+        {
+            genericPacket.Members.Remove(key);
+            byte[] array = null;
+
+            if (s != null)
+            {
+                array = Encoding.UTF8.GetBytes(s);
+            }
+
+            genericPacket.Members.Add(key, array);
+        }
+
+        public static LogMessagePacket CreatePacketForSending()
+        {
+            LogMessagePacket lmp;
+
+            lmp = new LogMessagePacket();
+            lmp.SequenceNumber = nextSequenceNumber++;
+            lmp.TimeStamp = CurrentUnixMilliseconds();
+
+            return lmp;
+        }
+
+        internal static LogMessagePacket CreateFromMembers(GenericPacket gp)
+        {
+            LogMessagePacket lmp;
+
+            lmp = new LogMessagePacket();
+
+            foreach (short key in gp.Members.Keys)
+            {
+                lmp.genericPacket.Members.Add(key, gp.Members[key]);
+            }
+
+            return lmp;
+        }
+
+        public static LogMessagePacket CreatePacketFrom(LogMessagePacket lmp)
+        {
+            return LogMessagePacket.CreateFromMembers(lmp.genericPacket);
+        }
+
+        public static LogMessagePacket Deserialize(byte[] array)
+        {
+            LogMessagePacket lmp;
+            TpktPacket tp;
+
+            MemoryStream muh;
+            BinaryReader br;
+
+            lmp = new LogMessagePacket();
+            tp = new TpktPacket();
+
+            tp.Deserialize(array);
+
+            muh = new MemoryStream(tp.DataSegment, false);
+            br = new BinaryReader(muh, Encoding.ASCII);
+
+            lmp.genericPacket = GenericPacket.Deserialize(br);
+
+            br.Close();
+            muh.Close();
+
+            return lmp;
+        }
+
+        public void Serialize(BinaryWriter stream)
+        {
+            TpktPacket tp;
+
+            MemoryStream muh;
+            BinaryWriter bw;
+
+
+            tp = new TpktPacket();
+
+            muh = new MemoryStream();
+            bw = new BinaryWriter(muh);
+
+            this.genericPacket.Serialize(bw);
+
+            bw.Flush();
+            muh.Flush();
+
+            tp.DataSegment = muh.ToArray();
+
+            byte[] array = new byte[tp.PacketLength];
+
+            tp.Serialize(array);
+
+            stream.Write(array);
+        }
+
+        public static Int64 CurrentUnixMilliseconds()
+        {
+            TimeSpan t = DateTime.Now - unixZeroDateTime;
+
+            return t.Ticks / 10000;
+        }
+
+        public static DateTime DateTimeFromUnixMilliseconds(Int64 ms)
+        {
+            return new DateTime(ms * 10000 + unixZeroDateTime.Ticks);
+        }
+
+        public override string ToString()
+        {
+            string result;
+
+            result = "";
+
+            short[] keys = new short[genericPacket.Members.Keys.Count];
+
+            genericPacket.Members.Keys.CopyTo(keys, 0);
+            Array.Sort(keys);
+
+            foreach (short key in keys)
+            {
+                bool dealtWith;
+
+                byte[] o = null;
+                genericPacket.Members.TryGetValue(key, out o);
+                dealtWith = true;
+                switch (key)
+                {
+                    case 7:
+                        result = result + this.Level.ToString();
+                        break;
+                    case 10:
+                        result = result + this.Text;
+                        break;
+                    default:
+                        dealtWith = false;
+                        break;
+                }
+                if (dealtWith)
+                {
+                    result = result + ":";
+                }
+            }
+            return result;
+        }
+    }
+}
