@@ -50,6 +50,7 @@ namespace Logger
                 if (loggerKey != null)
                 {
                     regObject = loggerKey.GetValue(key);
+                    loggerKey.Close();
                     if (regObject != null)
                     {
                         try
@@ -59,10 +60,6 @@ namespace Logger
                         catch (System.InvalidCastException)
                         {
                             returnValue = Convert.ToInt32(regObject);
-                        }
-                        finally
-                        {
-                            loggerKey.Close();
                         }
                         success = true;
                     }
@@ -92,10 +89,10 @@ namespace Logger
                 if (loggerKey != null)
                 {
                     regObject = loggerKey.GetValue(key);
+                    loggerKey.Close();
                     if (regObject != null)
                     {
                         returnValue = (string)regObject;
-                        loggerKey.Close();
                         success = true;
                     }
                 }

@@ -20,7 +20,7 @@ namespace Logger
 
             o = new GenericPacket();
             item = new PacketEntry();
-            while (br.PeekChar() != -1)
+            while (br.BaseStream.Position < br.BaseStream.Length)
             {
                 item.Deserialize(br);
                 o.Members.Add(item.Key, item.Value);

@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.IO;
+using System.Threading;
 
 // Shared among client and server.
 namespace Logger
@@ -16,7 +17,7 @@ namespace Logger
 
         protected static readonly DateTime unixZeroDateTime = new DateTime(1970, 1, 1);
         protected static readonly short version = 1;
-        protected static volatile int nextSequenceNumber = 0;
+        protected static int nextSequenceNumber = 0;
 
         public MessageContentType ContentType
         {
@@ -152,7 +153,7 @@ namespace Logger
             LogMessagePacket lmp;
 
             lmp = new LogMessagePacket();
-            lmp.SequenceNumber = nextSequenceNumber++;
+            lmp.SequenceNumber = Interlocked.Increment(ref nextSequenceNumber) - 1;
             lmp.TimeStamp = CurrentUnixMilliseconds();
 
             return lmp;
@@ -230,14 +231,14 @@ namespace Logger
 
         public static Int64 CurrentUnixMilliseconds()
         {
-            TimeSpan t = DateTime.Now - unixZeroDateTime;
+            TimeSpan t = DateTime.UtcNow - unixZeroDateTime;
 
             return t.Ticks / 10000;
         }
 
         public static DateTime DateTimeFromUnixMilliseconds(Int64 ms)
         {
-            return new DateTime(ms * 10000 + unixZeroDateTime.Ticks);
+            return new DateTime(ms * 10000 + unixZeroDateTime.Ticks, DateTimeKind.Utc).ToLocalTime();
         }
 
         public override string ToString()

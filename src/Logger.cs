@@ -343,8 +343,6 @@ namespace Logger
             UdpClient newSocket                         = new UdpClient(port);
             newSocket.Client.ReceiveBufferSize          = 1024 * 1024;
 
-            newSocket.Connect(senderIpAddress, 0);
-
             return newSocket;
         }
 
@@ -390,7 +388,7 @@ namespace Logger
 
                         receiveBytes = receivingUdpClient.Receive(ref RemoteIpEndPoint);
 
-                        if (receiveBytes != null)
+                        if ((receiveBytes != null) && RemoteIpEndPoint.Address.Equals(senderIpAddress))
                         {
                             this.packetsReceived++;
                             PacketEventArgs packet  = new PacketEventArgs(RemoteIpEndPoint.Address.ToString(), receiveBytes);
@@ -410,6 +408,7 @@ namespace Logger
                         Common.LogDebugMessage("LoggerUdpClient.ReceiveThread() SocketException: " + e.ToString());
                         Common.LogDebugMessage("LoggerUdpClient.ReceiveThread()              SocketException.ErrorCode: " + e.ErrorCode.ToString());
                         Common.LogDebugMessage("  Trying to re-init UDP server");
+                        this.receivingUdpClient.Close();
                         this.receivingUdpClient             = this.InitSocket(this.receivingPort);
                     }
                     catch (ThreadAbortException)
@@ -422,6 +421,7 @@ namespace Logger
                         LoggerUdpServer.threadFails++;
                         Common.LogDebugMessage("LoggerUdpClient.ReceiveThread() Exception: " + e.ToString());
                         Common.LogDebugMessage("  Trying to re-init UDP server");
+                        this.receivingUdpClient.Close();
                         this.receivingUdpClient             = this.InitSocket(this.receivingPort);
                     }
                 } // end while(continueRunning)
@@ -483,6 +483,11 @@ namespace Logger
             {
                 this.continueRunning                = false;
 
+                if (this.loggerThread != null)
+                {
+                    this.loggerThread.Abort();
+                }
+
                 if (this.receivingUdpClient != null)
                 {
                     this.receivingUdpClient.Close();
@@ -491,7 +496,7 @@ namespace Logger
 
                 if (this.loggerThread != null)
                 {
-                    this.loggerThread.Abort();
+                    this.loggerThread.Join();
                     this.loggerThread               = null;
                 }
             }

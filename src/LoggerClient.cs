@@ -104,7 +104,8 @@ namespace Logger
 
         protected static string GetCurrentAssembly()
         {
-            return System.Reflection.Assembly.GetEntryAssembly().GetName().Name;
+            System.Reflection.Assembly entryAssembly = System.Reflection.Assembly.GetEntryAssembly();
+            return (entryAssembly != null ? entryAssembly.GetName().Name : null);
         }
 
         protected static string GetAssembly(System.Type t)
@@ -124,7 +125,10 @@ namespace Logger
 
         public void LogError(string source, params string[] text)
         {
-            this.WriteLine(MessageLevel.Error, source, text);
+            if ((text != null) && (text.Length == 0))
+                this.LogError(new string[] { source });
+            else
+                this.WriteLine(MessageLevel.Error, source, text);
         }
 
         public void LogWarning(params string[] text)
@@ -139,7 +143,10 @@ namespace Logger
 
         public void LogWarning(string source, params string[] text)
         {
-            this.WriteLine(MessageLevel.Warning, source, text);
+            if ((text != null) && (text.Length == 0))
+                this.LogWarning(new string[] { source });
+            else
+                this.WriteLine(MessageLevel.Warning, source, text);
         }
 
         public void LogInformation(params string[] text)
@@ -154,7 +161,10 @@ namespace Logger
 
         public void LogInformation(string source, params string[] text)
         {
-            this.WriteLine(MessageLevel.Information, source, text);
+            if ((text != null) && (text.Length == 0))
+                this.LogInformation(new string[] { source });
+            else
+                this.WriteLine(MessageLevel.Information, source, text);
         }
 
         public void WriteLine(params string[] text)

@@ -42,5 +42,15 @@ namespace Logger.Tests
 
             Assert.Throws<SerializationException>(() => GenericPacket.Deserialize(new BinaryReader(new MemoryStream(data))));
         }
+
+        [Fact]
+        public void GenericPacketReadsKeysWhoseBytesAreNoText()
+        {
+            byte[] data = { 0xE9, 0x03, 1, 0, 7 };
+
+            GenericPacket packet = GenericPacket.Deserialize(new BinaryReader(new MemoryStream(data)));
+
+            Assert.Equal(new byte[] { 7 }, packet.Members[(short)LogPacketVariable.Hwnd]);
+        }
     }
 }

@@ -82,6 +82,29 @@ namespace Logger.Tests
         }
 
         [Fact]
+        public void LoneStringIsTheTextNotTheSource()
+        {
+            client.LogError("only text");
+            LogPacketEventArgs e = Next();
+
+            Assert.Equal("only text", e.Packet.Text);
+            Assert.NotEqual("only text", e.Packet.Source);
+        }
+
+        [Fact]
+        public void ServerStoppedAndStartedAgainStillReceives()
+        {
+            for (int i = 0; i < 15; i++)
+            {
+                server.Stop();
+                server.Start();
+                client.LogInformation("restart", "again " + i);
+
+                Assert.Equal("again " + i, Next().Packet.Text);
+            }
+        }
+
+        [Fact]
         public void DumpFileHoldsTheRawPacketInBase64()
         {
             try
