@@ -21,56 +21,56 @@ namespace Logger
 
         public MessageContentType ContentType
         {
-            get { return (MessageContentType)GetByte(8); }
-            set { SetByte(8, (byte)value); }
+            get { return (MessageContentType)GetByte((short)LogPacketVariable.ContentType); }
+            set { SetByte((short)LogPacketVariable.ContentType, (byte)value); }
         }
 
         public MessageLevel Level
         {
-            get { return (MessageLevel)GetByte(7); }
-            set { SetByte(7, (byte)value); }
+            get { return (MessageLevel)GetByte((short)LogPacketVariable.Level); }
+            set { SetByte((short)LogPacketVariable.Level, (byte)value); }
         }
         
         public int SequenceNumber
         {
-            get { return GetInt32(6); }
-            set { SetInt32(6, value); }
+            get { return GetInt32((short)LogPacketVariable.SequenceNumber); }
+            set { SetInt32((short)LogPacketVariable.SequenceNumber, value); }
         }
 
         public int SessionId
         {
-            get { return GetInt32(2); }
-            set { SetInt32(2, value); }
+            get { return GetInt32((short)LogPacketVariable.SessionId); }
+            set { SetInt32((short)LogPacketVariable.SessionId, value); }
         }
 
         public string Source
         {
-            get { return GetString(4); }
-            set { SetString(4, value); }
+            get { return GetString((short)LogPacketVariable.Source); }
+            set { SetString((short)LogPacketVariable.Source, value); }
         }
 
         public string Text
         {
-            get { return GetString(10); }
-            set { SetString(10, value); }
+            get { return GetString((short)LogPacketVariable.Text); }
+            set { SetString((short)LogPacketVariable.Text, value); }
         }
 
         public Int64 TimeStamp
         {
-            get { return GetInt64(5); }
-            set { SetInt64(5, value); }
+            get { return GetInt64((short)LogPacketVariable.TimeStamp); }
+            set { SetInt64((short)LogPacketVariable.TimeStamp, value); }
         }
 
         public bool Trace
         {
-            get { return (GetByte(9) != 0); }
-            set { SetByte(9, (byte)((value) ? 1 : 0)); }
+            get { return (GetByte((short)LogPacketVariable.Trace) != 0); }
+            set { SetByte((short)LogPacketVariable.Trace, (byte)((value) ? 1 : 0)); }
         }
 
         public string UserName
         {
-            get { return GetString(3); }
-            set { SetString(3, value); }
+            get { return GetString((short)LogPacketVariable.UserName); }
+            set { SetString((short)LogPacketVariable.UserName, value); }
         }
 
         protected byte GetByte(short key)
@@ -233,12 +233,12 @@ namespace Logger
         {
             TimeSpan t = DateTime.UtcNow - unixZeroDateTime;
 
-            return t.Ticks / 10000;
+            return t.Ticks / TimeSpan.TicksPerMillisecond;
         }
 
         public static DateTime DateTimeFromUnixMilliseconds(Int64 ms)
         {
-            return new DateTime(ms * 10000 + unixZeroDateTime.Ticks, DateTimeKind.Utc).ToLocalTime();
+            return new DateTime(ms * TimeSpan.TicksPerMillisecond + unixZeroDateTime.Ticks, DateTimeKind.Utc).ToLocalTime();
         }
 
         public override string ToString()
@@ -261,10 +261,10 @@ namespace Logger
                 dealtWith = true;
                 switch (key)
                 {
-                    case 7:
+                    case (short)LogPacketVariable.Level:
                         result = result + this.Level.ToString();
                         break;
-                    case 10:
+                    case (short)LogPacketVariable.Text:
                         result = result + this.Text;
                         break;
                     default:
