@@ -15,18 +15,18 @@ namespace Logger
 
         public static GenericPacket Deserialize(BinaryReader br)
         {
-            GenericPacket o;
+            GenericPacket packet;
             PacketEntry item;
 
-            o = new GenericPacket();
+            packet = new GenericPacket();
             item = new PacketEntry();
             while (br.BaseStream.Position < br.BaseStream.Length)
             {
                 item.Deserialize(br);
-                o.Members.Add(item.Key, item.Value);
+                packet.Members.Add(item.Key, item.Value);
             }
 
-            return o;
+            return packet;
         }
 
         public void Serialize(BinaryWriter bw)

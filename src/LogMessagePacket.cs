@@ -75,46 +75,46 @@ namespace Logger
 
         protected byte GetByte(short key)
         {
-            byte[] o = null;
-            genericPacket.Members.TryGetValue(key, out o);
-            if(o == null)
+            byte[] value = null;
+            genericPacket.Members.TryGetValue(key, out value);
+            if(value == null)
             {
                 return 0;
             }
-            return o[0];
+            return value[0];
         }
 
         protected int GetInt32(short key)
         {
-            byte[] o = null;
-            genericPacket.Members.TryGetValue(key, out o);
-            if (o == null)
+            byte[] value = null;
+            genericPacket.Members.TryGetValue(key, out value);
+            if (value == null)
             {
                 return -1;
             }
-            return BitConverter.ToInt32(o, 0);
+            return BitConverter.ToInt32(value, 0);
         }
 
         protected Int64 GetInt64(short key)
         {
-            byte[] o = null;
-            genericPacket.Members.TryGetValue(key, out o);
-            if (o == null)
+            byte[] value = null;
+            genericPacket.Members.TryGetValue(key, out value);
+            if (value == null)
             {
                 return -1;
             }
-            return BitConverter.ToInt64(o, 0);
+            return BitConverter.ToInt64(value, 0);
         }
 
         protected string GetString(short key)
         {
-            byte[] o = null;
-            genericPacket.Members.TryGetValue(key, out o);
-            if (o == null)
+            byte[] value = null;
+            genericPacket.Members.TryGetValue(key, out value);
+            if (value == null)
             {
                 return null;
             }
-            return Encoding.UTF8.GetString(o);
+            return Encoding.UTF8.GetString(value);
         }
 
         protected void SetByte(short key, byte b)
@@ -183,7 +183,7 @@ namespace Logger
             LogMessagePacket lmp;
             TpktPacket tp;
 
-            MemoryStream muh;
+            MemoryStream memoryStream;
             BinaryReader br;
 
             lmp = new LogMessagePacket();
@@ -191,13 +191,13 @@ namespace Logger
 
             tp.Deserialize(array);
 
-            muh = new MemoryStream(tp.DataSegment, false);
-            br = new BinaryReader(muh, Encoding.ASCII);
+            memoryStream = new MemoryStream(tp.DataSegment, false);
+            br = new BinaryReader(memoryStream, Encoding.ASCII);
 
             lmp.genericPacket = GenericPacket.Deserialize(br);
 
             br.Close();
-            muh.Close();
+            memoryStream.Close();
 
             return lmp;
         }
@@ -206,21 +206,21 @@ namespace Logger
         {
             TpktPacket tp;
 
-            MemoryStream muh;
+            MemoryStream memoryStream;
             BinaryWriter bw;
 
 
             tp = new TpktPacket();
 
-            muh = new MemoryStream();
-            bw = new BinaryWriter(muh);
+            memoryStream = new MemoryStream();
+            bw = new BinaryWriter(memoryStream);
 
             this.genericPacket.Serialize(bw);
 
             bw.Flush();
-            muh.Flush();
+            memoryStream.Flush();
 
-            tp.DataSegment = muh.ToArray();
+            tp.DataSegment = memoryStream.ToArray();
 
             byte[] array = new byte[tp.PacketLength];
 
@@ -256,8 +256,6 @@ namespace Logger
             {
                 bool dealtWith;
 
-                byte[] o = null;
-                genericPacket.Members.TryGetValue(key, out o);
                 dealtWith = true;
                 switch (key)
                 {

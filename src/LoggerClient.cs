@@ -229,18 +229,18 @@ namespace Logger
                 lmp.Text = s;
                 lmp.UserName = userName;
 
-                MemoryStream muh = new MemoryStream();
-                BinaryWriter bw = new BinaryWriter(muh);
+                MemoryStream memoryStream = new MemoryStream();
+                BinaryWriter bw = new BinaryWriter(memoryStream);
 
                 lmp.Serialize(bw);
 
                 bw.Flush();
-                muh.Flush();
+                memoryStream.Flush();
 
-                byte[] lmpBytes = muh.ToArray();
+                byte[] lmpBytes = memoryStream.ToArray();
 
                 bw.Close();
-                muh.Close();
+                memoryStream.Close();
 
                 if (loggerUdpClient != null)
                 {
