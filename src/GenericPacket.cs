@@ -38,7 +38,7 @@ namespace Logger
                 Members.TryGetValue(key, out item.Value);
                 if(item.Value != null)
                 {
-                    item.ValueLength = (ushort)(item.Value.Length);
+                    item.ValueLength = (ushort)item.Value.Length;
                     item.Key = key;
                     item.Serialize(bw);
                 }

@@ -631,7 +631,7 @@ namespace Logger
             {
                 bw.Write(this.version);
                 bw.Write(this.reserved);
-                bw.Write((Int16)this.packetLength);
+                bw.Write(this.packetLength);
 
                 int dataLength = packetLength - HeaderLength;
 

@@ -234,7 +234,7 @@ namespace Logger
                     if (failedToDeserializePacket <= maximumFails)
                     {
                         string s = Convert.ToBase64String(array);
-                        int limit = (2000);
+                        int limit = 2000;
                         if (s.Length > limit)
                         {
                             Common.LogDebugMessage("LoggerServer deserialize packet exception: Packet data = " + s.Substring(0, limit));
